@@ -1,0 +1,113 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.IO;
+
+namespace WinMsg
+{
+    public class LogHelper
+    {
+        /// <summary>
+        /// Log files go in a "log" folder under the application base directory.
+        /// </summary>
+        private static readonly string _logDirectory = AppDomain.CurrentDomain.BaseDirectory + "log";
+        private static object _lock = new object();
+        private delegate void LogHandler(string msg, Exception ex);
+
+        /// <summary>
+        /// Runs Log on a thread-pool thread and returns at once, so entries from separate calls may
+        /// be written in either order.
+        /// </summary>
+        public static void BeginLog(string msg)
+        {
+            LogHandler log = new LogHandler(Log);
+            log.BeginInvoke(msg, null, new AsyncCallback(EndLog), log);
+        }
+
+        public static void BeginLog(string msg, Exception ex)
+        {
+            LogHandler log = new LogHandler(Log);
+            log.BeginInvoke(msg, ex, new AsyncCallback(EndLog), log);
+        }
+
+        /// <summary>
+        /// EndInvoke completes the asynchronous call and rethrows, on the pool thread, any
+        /// exception Log raised.
+        /// </summary>
+        private static void EndLog(IAsyncResult ir)
+        {
+            LogHandler log = ir.AsyncState as LogHandler;
+            log.EndInvoke(ir);
+        }
+
+        public static void Log(string msg)
+        {
+            StringBuilder sb = new StringBuilder(string.Format("==============================={0}===============================\r\n", DateTime.Now.ToString()));
+            sb.Append(msg);
+            AppendMsg(sb.ToString());
+        }
+
+        /// <summary>
+        /// Only one level of InnerException is written.
+        /// </summary>
+        public static void Log(string msg, Exception ex)
+        {
+            StringBuilder sb = new StringBuilder(msg + "\r\n");
+            if (ex != null)
+            {
+                sb.Append(ex.Message + "\r\n" + ex.StackTrace);
+                if (ex.InnerException != null)
+                {
+                    sb.Append(ex.InnerException.Message + "\r\n" + ex.InnerException.StackTrace);
+                }
+            }
+            Log(sb.ToString());
+        }
+
+        private static string GetLogFilePath()
+        {
+            CheckDirectory();
+
+            // One file per local calendar day, named yyyyMMdd.txt.
+            string fileName = Path.Combine(_logDirectory, DateTime.Now.Date.ToString("yyyyMMdd") + ".txt");
+            if (!File.Exists(fileName))
+            {
+                File.Create(fileName).Dispose();
+            }
+            return fileName;
+        }
+
+        private static void CheckDirectory()
+        {
+            if (!Directory.Exists(_logDirectory))
+            {
+                Directory.CreateDirectory(_logDirectory);
+            }
+        }
+
+        private static void AppendMsg(string msg)
+        {
+            string path = GetLogFilePath();
+            lock (_lock)
+            {
+                // Retries with no limit until the append succeeds. A write that keeps failing
+                // blocks this thread and every other logger waiting on the lock.
+                while (true)
+                {
+                    try
+                    {
+                        using (StreamWriter sw = new StreamWriter(path, true))
+                        {
+                            sw.WriteLine(msg);
+                            break;
+                        }
+                    }
+                    catch
+                    {
+                        continue;
+                    }
+                }
+            }
+        }
+    }
+}
