@@ -441,6 +441,7 @@ namespace WinMsg
                         OnDownloadProgressChanged(args2);
                         byteRead = stream.Read(bytes, 0, bytes.Length);
                     }
+                    response.Close();
                 }
             }
             catch (Exception ex)
