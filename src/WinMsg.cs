@@ -71,10 +71,9 @@ namespace WinMsg
 
         public static void NotifyProcessId(int processId)
         {
-            // The four bytes of the id are reinterpreted as two UTF-16 characters so they can go
-            // through the string overload, which encodes them back to bytes.
+            // The four bytes of the id go through the byte[] overload as they are.
             byte[] byteProcId = BitConverter.GetBytes(processId);
-            Notify((int)MsgTypeFlag.MSG_PROCESS_ID, Encoding.Unicode.GetString(byteProcId));
+            Notify((int)MsgTypeFlag.MSG_PROCESS_ID, byteProcId);
         }
 
         private static void Notify(int msgTypeFlag, string msgToSend)
