@@ -14,7 +14,7 @@ namespace WinMsg
             // The first argument is the manifest URL; any further arguments are ignored.
             if (args == null || args.Length < 1)
             {
-                LogHelper.BeginLog("参数传入有误", new Exception("url传入有误"));
+                LogHelper.Log("参数传入有误", new Exception("url传入有误"));
                 return;
             }
 
