@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using System.IO;
+using System.Threading;
 
 namespace WinMsg
 {
@@ -12,6 +13,7 @@ namespace WinMsg
         /// </summary>
         private static readonly string _logDirectory = AppDomain.CurrentDomain.BaseDirectory + "log";
         private static object _lock = new object();
+        private static int _pending;
         private delegate void LogHandler(string msg, Exception ex);
 
         /// <summary>
@@ -20,12 +22,14 @@ namespace WinMsg
         /// </summary>
         public static void BeginLog(string msg)
         {
+            Interlocked.Increment(ref _pending);
             LogHandler log = new LogHandler(Log);
             log.BeginInvoke(msg, null, new AsyncCallback(EndLog), log);
         }
 
         public static void BeginLog(string msg, Exception ex)
         {
+            Interlocked.Increment(ref _pending);
             LogHandler log = new LogHandler(Log);
             log.BeginInvoke(msg, ex, new AsyncCallback(EndLog), log);
         }
@@ -36,8 +40,21 @@ namespace WinMsg
         /// </summary>
         private static void EndLog(IAsyncResult ir)
         {
+            Interlocked.Decrement(ref _pending);
             LogHandler log = ir.AsyncState as LogHandler;
             log.EndInvoke(ir);
+        }
+
+        /// <summary>
+        /// Blocks until every entry queued by BeginLog is written, so that none is lost when the
+        /// process ends.
+        /// </summary>
+        public static void WaitForPendingLogs()
+        {
+            while (Volatile.Read(ref _pending) > 0)
+            {
+                Thread.Sleep(10);
+            }
         }
 
         public static void Log(string msg)

@@ -51,6 +51,7 @@ namespace WinMsg
             {
                 LogHelper.BeginLog("异常发生", ex);
             }
+            LogHelper.WaitForPendingLogs();
         }
 
         public static Process RunningInstance()
