@@ -7,7 +7,7 @@
  * per notice to the file USER32_STUB_OUT names: the MsgTypeFlag, MsgSize and the payload as
  * UTF-8 (the process id as a number).
  *
- * Build: gcc -shared -fPIC -o libuser32.so user32.c && cp libuser32.so libUser32.so
+ * Build: make -C stubs/user32 (libuser32.so and libUser32.so, the names Mono looks up).
  */
 #include <iconv.h>
 #include <stdint.h>
