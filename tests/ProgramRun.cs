@@ -35,7 +35,7 @@ namespace WinMsg.Tests
             _listener.BeginGetContext(Serve, null);
         }
 
-        public static int FreePort()
+        private static int FreePort()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();

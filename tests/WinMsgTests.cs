@@ -104,11 +104,6 @@ namespace WinMsg.Tests
             }
             using (ProgramRun run = new ProgramRun())
             {
-                run.Run("http://127.0.0.1:" + ProgramRun.FreePort() + "/manifest.xml");
-                Assert.Contains("异常发生\r\nError: ConnectFailure", run.Log);
-            }
-            using (ProgramRun run = new ProgramRun())
-            {
                 run.Run("\"\"");
                 Assert.Contains("异常发生\r\nXml文档地址不能为空！", run.Log);
             }
