@@ -111,10 +111,12 @@ namespace WinMsg.Tests
             start.EnvironmentVariables["USER32_STUB_OUT"] = Path.Combine(Dir, "client.txt");
             using (Process process = Process.Start(start))
             {
-                if (!process.WaitForExit(30000))
+                // Mono 6.8 sometimes misses waking a parked thread-pool worker when a program ends,
+                // and the process then lingers for up to a minute after Main has returned.
+                if (!process.WaitForExit(90000))
                 {
                     process.Kill();
-                    throw new TimeoutException("WinMsg.exe did not end within 30 seconds");
+                    throw new TimeoutException("WinMsg.exe did not end within 90 seconds");
                 }
                 return process.Id;
             }
