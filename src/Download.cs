@@ -413,17 +413,18 @@ namespace WinMsg
             }
             catch (Exception ex)
             {
+                response.Close();
                 OnExceptionOccur(ex);
                 return;
             }
 
             // Reads in 10 KB chunks. The first read happens before the target file is opened.
             byte[] bytes = new byte[10 * 1024];
-            int byteRead = stream.Read(bytes, 0, bytes.Length);
             long currentRead = 0;
 
             try
             {
+                int byteRead = stream.Read(bytes, 0, bytes.Length);
                 // FileMode.Create overwrites any file already at desPath.
                 using (FileStream fileStream = new FileStream(desPath, FileMode.Create, FileAccess.Write))
                 {
@@ -441,13 +442,18 @@ namespace WinMsg
                         OnDownloadProgressChanged(args2);
                         byteRead = stream.Read(bytes, 0, bytes.Length);
                     }
-                    response.Close();
                 }
             }
             catch (Exception ex)
             {
                 OnExceptionOccur(ex);
                 return;
+            }
+            finally
+            {
+                // Closing the response closes its stream and frees the connection, on success and
+                // on failure alike.
+                response.Close();
             }
 
             EndDownloadEventArgs args3 = new EndDownloadEventArgs();

@@ -78,7 +78,7 @@ namespace WinMsg.Tests
         }
 
         [Fact]
-        public void ReportsAFileThatAnswers404AndGoesOn()
+        public void ReportsAFileThatFailsAndGoesOn()
         {
             using (ProgramRun run = new ProgramRun())
             {
@@ -87,6 +87,15 @@ namespace WinMsg.Tests
                 run.Run(run.Prefix + "manifest.xml");
 
                 Assert.Contains("异常发生\r\nThe remote server returned an error: (404)", run.Log);
+                string folder = Assert.Single(run.DownloadFolders());
+                Assert.True(File.Exists(Path.Combine(folder, "b.png")));
+                Assert.True(File.Exists(Path.Combine(folder, "download.xml")));
+            }
+            using (ProgramRun run = new ProgramRun())
+            {
+                // A URL ending in "/" is saved as the download folder itself, which cannot be written.
+                run.Run(run.Manifest("download", "x/", "y/", "b.png"));
+
                 string folder = Assert.Single(run.DownloadFolders());
                 Assert.True(File.Exists(Path.Combine(folder, "b.png")));
                 Assert.True(File.Exists(Path.Combine(folder, "download.xml")));
