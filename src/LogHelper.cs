@@ -35,14 +35,20 @@ namespace WinMsg
         }
 
         /// <summary>
-        /// EndInvoke completes the asynchronous call and rethrows, on the pool thread, any
-        /// exception Log raised.
+        /// EndInvoke completes the asynchronous call and rethrows any exception Log raised. It is
+        /// dropped here, since one left unhandled on a pool thread would end the whole process.
         /// </summary>
         private static void EndLog(IAsyncResult ir)
         {
             Interlocked.Decrement(ref _pending);
             LogHandler log = ir.AsyncState as LogHandler;
-            log.EndInvoke(ir);
+            try
+            {
+                log.EndInvoke(ir);
+            }
+            catch
+            {
+            }
         }
 
         /// <summary>

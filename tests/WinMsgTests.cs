@@ -75,6 +75,14 @@ namespace WinMsg.Tests
                     Assert.Contains(entry, lines);
                 }
             }
+            using (ProgramRun run = new ProgramRun())
+            {
+                File.WriteAllText(Path.Combine(run.Dir, "log"), "a file where the log folder goes");
+                run.Run(run.Manifest("download", "a.png"));
+
+                string folder = Assert.Single(run.DownloadFolders());
+                Assert.Equal(ProgramRun.Message(MsgTypeFlag.MSG_DOWNLOAD_COMPLETED, Path.Combine(folder, "download.xml")), run.Messages.Last());
+            }
         }
 
         [Fact]
