@@ -110,9 +110,9 @@ namespace WinMsg
 
         private static void AppendMsg(string msg)
         {
-            string path = GetLogFilePath();
             lock (_lock)
             {
+                string path = GetLogFilePath();
                 // Retries with no limit until the append succeeds. A write that keeps failing
                 // blocks this thread and every other logger waiting on the lock.
                 while (true)
