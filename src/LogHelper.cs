@@ -113,8 +113,9 @@ namespace WinMsg
             lock (_lock)
             {
                 string path = GetLogFilePath();
-                // Retries with no limit until the append succeeds. A write that keeps failing
-                // blocks this thread and every other logger waiting on the lock.
+                // A failed append is tried again 50 ms later, up to 10 tries in all; then the
+                // last error is thrown.
+                int tries = 0;
                 while (true)
                 {
                     try
@@ -127,6 +128,11 @@ namespace WinMsg
                     }
                     catch
                     {
+                        if (++tries == 10)
+                        {
+                            throw;
+                        }
+                        Thread.Sleep(50);
                         continue;
                     }
                 }
