@@ -96,16 +96,13 @@ namespace WinMsg
             // 2044 bytes of buffer. The receiver is always given the whole fixed block, whatever
             // the message length.
             mycds.cbData = 2052;
-            // The payload is marshalled into unmanaged memory because WM_COPYDATA needs a pointer
-            // that stays valid for the whole call.
-            mycds.lpData = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(ShWinMessage)));
 
             ShWinMessage shMessage = new ShWinMessage();
             shMessage.MsgTypeFlag = msgTypeFlag;
             shMessage.MessageBuffer = new byte[2044];
             byte[] data = msgToSend;
-            // A payload over 2044 bytes runs past the buffer and throws before anything is sent.
-            // That limit is 1022 UTF-16 characters.
+            // A payload over 2044 bytes runs past the buffer and throws before anything is
+            // allocated or sent. That limit is 1022 UTF-16 characters.
             for (int i = 0; i < data.Length; ++i)
             {
                 shMessage.MessageBuffer[i] = data[i];
@@ -116,6 +113,9 @@ namespace WinMsg
             // assignment.
             shMessage.MsgSize += data.Length + sizeof(int);
 
+            // The payload is marshalled into unmanaged memory because WM_COPYDATA needs a pointer
+            // that stays valid for the whole call.
+            mycds.lpData = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(ShWinMessage)));
             Marshal.StructureToPtr(shMessage, mycds.lpData, false);
 
             //4. 分配需要发送的结构的内存
