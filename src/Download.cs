@@ -186,7 +186,7 @@ namespace WinMsg
 
             if (string.IsNullOrEmpty(_xmlUrl))
             {
-                OnExceptionOccur(new Exception("Xml文档地址不能为空！"));
+                throw new Exception("Xml文档地址不能为空！");
             }
 
             try
@@ -202,10 +202,10 @@ namespace WinMsg
                     _document.Load(reader);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                OnExceptionOccur(ex);
-                return;
+                // Execute reports the error once and skips the steps that need the manifest.
+                throw;
             }
 
             XmlLoadedEventArgs args2 = new XmlLoadedEventArgs();
