@@ -62,7 +62,7 @@ namespace WinMsg
             {
                 if (process.Id != current.Id &&
                     System.Reflection.Assembly.GetExecutingAssembly().Location.
-                     Replace("/ ", "\\ ") == current.MainModule.FileName)
+                     Replace("/ ", "\\ ") == process.MainModule.FileName)
                 {
                     return process;
                 }
