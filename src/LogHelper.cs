@@ -52,8 +52,8 @@ namespace WinMsg
         }
 
         /// <summary>
-        /// Blocks until every entry queued by BeginLog is written, so that none is lost when the
-        /// process ends.
+        /// Blocks until every entry queued by BeginLog is written or given up, so that none is lost
+        /// when the process ends.
         /// </summary>
         public static void WaitForPendingLogs()
         {
