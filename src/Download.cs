@@ -38,9 +38,9 @@ namespace WinMsg
         private DocFileLoadingHandler _docLoading;
 
         private ImageFileLoadedHandler _imgLoaded;
-        private ImageFileLoadingHandler _img2Loading;
+        private ImageFileLoadingHandler _imgLoading;
 
-        private ExceptionOccurHandler _ex;
+        private ExceptionOccurHandler _exceptionOccur;
         private BeginDownloadHandler _beginDown;
         private EndDownloadHandler _endDown;
         private DownloadProgressChangedEventHandler _downloadProgress;
@@ -78,14 +78,14 @@ namespace WinMsg
 
         public event ImageFileLoadingHandler ImageFileLoading
         {
-            add { _img2Loading += value; }
-            remove { _img2Loading -= value; }
+            add { _imgLoading += value; }
+            remove { _imgLoading -= value; }
         }
 
         public event ExceptionOccurHandler ExceptionOccur
         {
-            add { _ex += value; }
-            remove { _ex -= value; }
+            add { _exceptionOccur += value; }
+            remove { _exceptionOccur -= value; }
         }
 
         public event BeginDownloadHandler BeginDownload
@@ -302,9 +302,9 @@ namespace WinMsg
         {
             if (ex != null)
             {
-                if (_ex != null)
+                if (_exceptionOccur != null)
                 {
-                    _ex(this, ex);
+                    _exceptionOccur(this, ex);
                 }
             }
         }
@@ -367,9 +367,9 @@ namespace WinMsg
 
         private void OnImageLoading(ImageLoadingEventArgs args)
         {
-            if (_img2Loading != null)
+            if (_imgLoading != null)
             {
-                _img2Loading(this, args);
+                _imgLoading(this, args);
             }
         }
 
