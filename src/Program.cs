@@ -76,7 +76,7 @@ namespace WinMsg
             // Only the first three image nodes reach the host; later ones are only logged.
             switch (args.ImgIndex)
             {
-                case 1: WinMsg.NofityDownloadPic1(args.ImgUrl); break;
+                case 1: WinMsg.NotifyDownloadPic1(args.ImgUrl); break;
                 case 2: WinMsg.NotifyDownloadPic2(args.ImgUrl); break;
                 case 3: WinMsg.NotifyDownloadPic3(args.ImgUrl); break;
             }
@@ -89,7 +89,7 @@ namespace WinMsg
         static void download_DocFileLoading(object sender, DocLoadingEventArgs args)
         {
             LogHelper.BeginLog(string.Format("开始下载Home文档:{0}", args.DocUrl));
-            WinMsg.NofityDownloadHomeFile(args.DocUrl);
+            WinMsg.NotifyDownloadHomeFile(args.DocUrl);
         }
 
         static void download_EndDownload(object sender, EndDownloadEventArgs args)

@@ -44,12 +44,12 @@ namespace WinMsg
             Notify((int)MsgTypeFlag.MSG_DOWNLOAD_XML_END, xmlUrl);
         }
 
-        public static void NofityDownloadHomeFile(string homeFileUrl)
+        public static void NotifyDownloadHomeFile(string homeFileUrl)
         {
             Notify((int)MsgTypeFlag.MSG_DOWNLOAD_HOMEFILE_END, homeFileUrl);
         }
 
-        public static void NofityDownloadPic1(string imgUrl)
+        public static void NotifyDownloadPic1(string imgUrl)
         {
             Notify((int)MsgTypeFlag.MSG_DOWNLOAD_PIC1_END, imgUrl);
         }
