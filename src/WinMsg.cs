@@ -15,7 +15,7 @@ namespace WinMsg
         #region API Functions
 
         [DllImport("User32.dll")]
-        public static extern IntPtr FindWindowEx(IntPtr parent, IntPtr childe, string strclass, string strname);
+        public static extern IntPtr FindWindowEx(IntPtr parent, IntPtr child, string strclass, string strname);
 
         [DllImport("user32.dll")]
         private static extern int SendMessage(IntPtr hwnd, int wMsg, int wParam, IntPtr lParam);
@@ -91,7 +91,7 @@ namespace WinMsg
 
             //3. 构造需要传递的结构COPYDATASTRUCT 结构体
             COPYDATASTRUCT mycds = new COPYDATASTRUCT();
-            mycds.dwData = (IntPtr)0;
+            mycds.dwData = IntPtr.Zero;
             // 2052 is the full ShWinMessage size: 4 bytes of MsgSize, 4 bytes of MsgTypeFlag and
             // 2044 bytes of buffer. The receiver is always given the whole fixed block, whatever
             // the message length.
@@ -100,18 +100,17 @@ namespace WinMsg
             ShWinMessage shMessage = new ShWinMessage();
             shMessage.MsgTypeFlag = msgTypeFlag;
             shMessage.MessageBuffer = new byte[2044];
-            byte[] data = msgToSend;
             // A payload over 2044 bytes runs past the buffer and throws before anything is
             // allocated or sent. That limit is 1022 UTF-16 characters.
-            for (int i = 0; i < data.Length; ++i)
+            for (int i = 0; i < msgToSend.Length; ++i)
             {
-                shMessage.MessageBuffer[i] = data[i];
+                shMessage.MessageBuffer[i] = msgToSend[i];
             }
 
             // MsgSize counts the payload plus one int. For example, a 10-character string is 20
             // UTF-16 bytes, so MsgSize is 24. The field starts at zero, so += acts as a plain
             // assignment.
-            shMessage.MsgSize += data.Length + sizeof(int);
+            shMessage.MsgSize += msgToSend.Length + sizeof(int);
 
             // The payload is marshalled into unmanaged memory because WM_COPYDATA needs a pointer
             // that stays valid for the whole call.
