@@ -438,7 +438,7 @@ namespace WinMsg
                         args2.CurrentPosition = currentRead;
                         // For example, 5120 of 10240 bytes gives 50. When the server sends no
                         // length, ContentLength is -1 and the value comes out negative.
-                        args2.Percent = (int)((double)currentRead / (double)totalBytes * 100);
+                        args2.Percent = (int)((double)currentRead / totalBytes * 100);
                         OnDownloadProgressChanged(args2);
                         byteRead = stream.Read(bytes, 0, bytes.Length);
                     }
