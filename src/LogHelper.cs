@@ -133,7 +133,6 @@ namespace WinMsg
                             throw;
                         }
                         Thread.Sleep(50);
-                        continue;
                     }
                 }
             }
