@@ -189,23 +189,17 @@ namespace WinMsg
                 throw new Exception("Xml文档地址不能为空！");
             }
 
-            try
+            // A load that fails throws; Execute reports it once and skips the steps that need the
+            // manifest.
+            XmlReaderSettings settings = new XmlReaderSettings();
+            // DTDs are rejected and no external resources are resolved, on both the reader and
+            // the document.
+            settings.DtdProcessing = DtdProcessing.Prohibit;
+            settings.XmlResolver = null;
+            _document.XmlResolver = null;
+            using (XmlReader reader = XmlReader.Create(_xmlUrl, settings))
             {
-                XmlReaderSettings settings = new XmlReaderSettings();
-                // DTDs are rejected and no external resources are resolved, on both the reader and
-                // the document.
-                settings.DtdProcessing = DtdProcessing.Prohibit;
-                settings.XmlResolver = null;
-                _document.XmlResolver = null;
-                using (XmlReader reader = XmlReader.Create(_xmlUrl, settings))
-                {
-                    _document.Load(reader);
-                }
-            }
-            catch (Exception)
-            {
-                // Execute reports the error once and skips the steps that need the manifest.
-                throw;
+                _document.Load(reader);
             }
 
             XmlLoadedEventArgs args2 = new XmlLoadedEventArgs();
